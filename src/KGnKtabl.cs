@@ -19,8 +19,8 @@ namespace KGnKtablBD
     public class KGnKtabl : IKGnKtabl, IAppServer, IDisposable
     {
         /// <summary>
-        /// Replaced on every Set_Appserver call and on every reconnect. Dispose only closes the
-        /// channel held at that moment.
+        /// Replaced on every Set_Appserver call and on every reconnect, which abort the channel
+        /// held before. Dispose closes the channel held at that moment.
         /// </summary>
         IKGnKtablWCF com;
         object g_data_in;
@@ -56,7 +56,7 @@ namespace KGnKtablBD
             try
             {
                 // The service may return null, and a COM variant caller gets DBNull in its place.
-                // The same mapping is repeated in each retry branch below.
+                // The same mapping is repeated in the retry branch below.
                 var retval = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (retval == null)
                     return DBNull.Value;
@@ -72,10 +72,9 @@ namespace KGnKtablBD
             }
             catch (System.ServiceModel.CommunicationException commEx)
             {
-                // After a dropped connection or a timeout, the channel is rebuilt and the login
-                // repeated before the call is sent a second time. Only one retry is made; a second
-                // failure is not caught by the sibling handlers and goes to the COM caller as a
-                // raw .NET exception.
+                // After a dropped connection, the channel is rebuilt and the login repeated before
+                // the call is sent a second time. Only one retry is made; a second failure is not
+                // caught by the sibling handlers and goes to the COM caller as a raw .NET exception.
                 InicializaServer();
                 var retval = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (retval == null)
@@ -85,12 +84,8 @@ namespace KGnKtablBD
             }
             catch (System.TimeoutException timeEx)
             {
-                InicializaServer();
-                var retval = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (retval == null)
-                    return DBNull.Value;
-                else
-                    return retval;
+                // The server may have applied the delta already, so it is not sent again.
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + this.Message);
             }
             catch (Exception ex)
             {
@@ -183,8 +178,8 @@ namespace KGnKtablBD
             }
             catch (System.TimeoutException timeEx)
             {
-                // Unlike AS_ApplyUpdates and AS_GetRecords, a timeout here is not retried, and the
-                // caller gets the inactivity message.
+                // Unlike AS_GetRecords, a timeout here is not retried, and the caller gets the
+                // inactivity message.
                 throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + this.Message);
             }
             catch (Exception ex)
@@ -301,12 +296,14 @@ namespace KGnKtablBD
 
         /// <summary>
         /// Keeps the two values so that InicializaServer can rebuild the channel after a failure.
-        /// Each call replaces the channel without closing the previous one.
+        /// Each call aborts the previous channel and replaces it.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+                ((IClientChannel)com).Abort();
             ServiceWrapper<IKGnKtablWCF> myServiceWrapper = new ServiceWrapper<IKGnKtablWCF>(valueA, valueB);
             com = myServiceWrapper.Channel;
         }
@@ -336,18 +333,17 @@ namespace KGnKtablBD
             }
             catch (System.ServiceModel.CommunicationException commEx)
             {
-                // Communication failures and timeouts are not thrown here. They return 0 with the
-                // message in p_txtError, which InicializaServer does not treat as failure, since
-                // it only checks for 1.
+                // Communication failures and timeouts are not thrown here. They return 1 with the
+                // message in p_txtError, as a refused login does, so InicializaServer fails too.
                 p_data_out = 0;
                 p_txtError = commEx.Message;
-                 return 0;
+                 return 1;
             }
             catch (System.TimeoutException timeEx)
             {
                 p_data_out = 0;
                 p_txtError = timeEx.Message;
-                return 0;
+                return 1;
             }
             catch (Exception ex)
             {
@@ -560,13 +556,8 @@ namespace KGnKtablBD
             }
             catch (System.TimeoutException timeEx)
             {
-                InicializaServer();
-                object[] _pDataIN = (object[])pDataIN;
-
-                object[] _pDataOUT;
-                int retval = com.EjecutarSQL(_pDataIN, out _pDataOUT, out pStError);
-                pDataOUT = _pDataOUT;
-                return retval;
+                // The server may have run the statement already, so it is not sent again.
+                throw new System.Runtime.InteropServices.COMException(timeEx.GetType().FullName + "  " + this.Message);
             }
             catch (Exception ex)
             {

@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using System.Threading;
 using KGnKtablBD;
 using KGnKtablWCF;
@@ -27,6 +29,19 @@ public class KGnKtablTests
         string error;
         Assert.Equal(0, kgn.EjecutarSQL(data, out dataOut, out error));
         return (object[])dataOut;
+    }
+
+    /// <summary>
+    /// Gives kgn a table visitas whose inserts keep the server busy for a second or two, and makes
+    /// its present channel give up waiting for an answer after half a second.
+    /// </summary>
+    static void SlowVisits(KGnKtabl kgn)
+    {
+        Sql(kgn, "CREATE TABLE relleno(n)");
+        Sql(kgn, "INSERT INTO relleno WITH RECURSIVE c(n) AS (SELECT 1 UNION ALL SELECT n + 1 FROM c WHERE n < 15000) SELECT n FROM c");
+        Sql(kgn, "CREATE TABLE visitas(ciudad)");
+        Sql(kgn, "CREATE TRIGGER lenta AFTER INSERT ON visitas BEGIN SELECT count(*) FROM relleno a, relleno b; END");
+        ((IContextChannel)typeof(KGnKtabl).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(kgn)).OperationTimeout = TimeSpan.FromMilliseconds(500);
     }
 
     [Fact]
@@ -90,6 +105,11 @@ public class KGnKtablTests
         Assert.Equal(1, errorCount);
         Assert.Contains("UNIQUE", (string)((object[])refused)[0]);
         Assert.Equal(new object[] { new object[] { 5L } }, Sql(kgn, "SELECT count(*) FROM ciudades"));
+
+        // A delta that timed out may have been applied: it is reported, not sent again.
+        SlowVisits(kgn);
+        Assert.Throws<COMException>(() => kgn.AS_ApplyUpdates("visitas", new object[] { new object[] { "Cali" } }, -1, out errorCount, ref ownerData));
+        Assert.Equal(new object[] { new object[] { 1L } }, Sql(kgn, "SELECT count(*) FROM visitas"));
     }
 
     [Fact]
@@ -152,6 +172,11 @@ public class KGnKtablTests
         string error;
         Assert.Equal(1, kgn.EjecutarSQL(new object[] { "SELECT * FROM nada" }, out dataOut, out error));
         Assert.Contains("no such table", error);
+
+        // A statement that timed out may have run: it is reported, not run again.
+        SlowVisits(kgn);
+        Assert.Throws<COMException>(() => kgn.EjecutarSQL(new object[] { "INSERT INTO visitas VALUES (@p1)", "Cali" }, out dataOut, out error));
+        Assert.Equal(new object[] { new object[] { 1L } }, Sql(kgn, "SELECT count(*) FROM visitas"));
     }
 
     [Fact]
