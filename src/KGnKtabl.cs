@@ -26,8 +26,8 @@ namespace KGnKtablBD
         object g_data_in;
         object g_data_out;
         string g_Txterror;
-        String g_valueA;
-        String g_valueB;
+        String g_host;
+        String g_port;
 
         /// <summary>
         /// Appended to the exception type name when a timeout or communication failure is reported
@@ -43,7 +43,7 @@ namespace KGnKtablBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // A login result of 1 is treated as failure here. The error text from the service
             // becomes the COM error message, and the pending call is not retried.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
@@ -300,8 +300,8 @@ namespace KGnKtablBD
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = valueA;
+            g_port = valueB;
             if (com != null)
                 ((IClientChannel)com).Abort();
             ServiceWrapper<IKGnKtablWCF> myServiceWrapper = new ServiceWrapper<IKGnKtablWCF>(valueA, valueB);
