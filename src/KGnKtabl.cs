@@ -173,8 +173,7 @@ namespace KGnKtablBD
                 // Only a dropped connection is retried here. A timeout is reported to the caller
                 // as an error.
                 InicializaServer();
-                var retval = com.AS_DataRequest(ProviderName, data);
-                return retval;
+                return com.AS_DataRequest(ProviderName, data);
             }
             catch (System.TimeoutException timeEx)
             {
@@ -201,8 +200,7 @@ namespace KGnKtablBD
             catch (System.ServiceModel.CommunicationException commEx)
             {
                 InicializaServer();
-                var retval = com.AS_GetProviderNames();
-                return retval;
+                return com.AS_GetProviderNames();
             }
             catch (System.TimeoutException timeEx)
             {
@@ -227,8 +225,7 @@ namespace KGnKtablBD
             catch (System.ServiceModel.CommunicationException commEx)
             {
                 InicializaServer();
-                var retval = com.AS_GetParams(ProviderName, ref OwnerData);
-                return retval;
+                return com.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (System.TimeoutException timeEx)
             {
@@ -253,8 +250,7 @@ namespace KGnKtablBD
             catch (System.ServiceModel.CommunicationException commEx)
             {
                 InicializaServer();
-                var retval = com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
-                return retval;
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (System.TimeoutException timeEx)
             {
@@ -395,8 +391,7 @@ namespace KGnKtablBD
         {
             try
             {
-                DateTime retval = com.BuscarFechaServidor();
-                return retval;
+                return com.BuscarFechaServidor();
             }
             catch (System.ServiceModel.FaultException faultEx)
             {
@@ -478,9 +473,7 @@ namespace KGnKtablBD
             {
                 object[] _pDataIN = (object[])pDataIN;
 
-                int retval = com.GenerarRMT(_pDataIN);
-
-                return retval;
+                return com.GenerarRMT(_pDataIN);
             }
             catch (System.ServiceModel.FaultException faultEx)
             {
