@@ -4,7 +4,6 @@ using Midas;
 using KactusDiscovery;
 using System.ServiceModel;
 using KGnKtablBD.ServiceReference;
-using System.Collections.Concurrent;
 
 namespace KGnKtablBD
 {
